@@ -114,7 +114,7 @@ namespace BelsaRia.SqlExpressProfiler.Logic
                             // InvokeMethod fills the output slots of the array in place. Both
                             // slots start empty so the format below always has two arguments.
                             proc.InvokeMethod("GetOwner", procOwnerArgs);
-                            UserName = string.Format("{0}\\{1}", procOwnerArgs); //User Name
+                            UserName = string.Format("{1}\\{0}", procOwnerArgs); //User Name: domain\user
 
                             // The name must match exactly, case included. An IIS worker then shows
                             // its pool, e.g. "w3wp.exe (DefaultAppPool)".
