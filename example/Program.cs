@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Windows.Forms;
+using BelsaRia.SqlExpressProfiler.Controls;
 using BelsaRia.SqlExpressProfiler.Logic;
 
 namespace BelsaRia.SqlExpressProfiler.Example {
 	/// <summary>
 	/// Does the caller's part for the model and the control:
 	///   tree &lt;trace.xml&gt; [server]   imports a trace saved as DataSet XML and prints the query tree.
+	///   dashboard "&lt;connection string&gt;"   shows the dashboard of that server in a window.
 	/// </summary>
 	static class Program {
 		static readonly string[] Figures = { "ProcessCount", "ConnectionCount", "CommandCount", "ExecutionCount",
@@ -17,7 +20,15 @@ namespace BelsaRia.SqlExpressProfiler.Example {
 		static int Main(string[] args) {
 			if (args.Length >= 2 && args[0] == "tree")
 				return Tree(args[1], args.Length > 2 ? args[2] : "localhost");
-			Console.Error.WriteLine("usage: Example.exe tree <trace.xml> [server]");
+			if (args.Length == 2 && args[0] == "dashboard") {
+				DashboardViewControl dashboard = new DashboardViewControl { Dock = DockStyle.Fill, ConnectionString = args[1] };
+				Form window = new Form { Text = "Dashboard", Width = 900, Height = 500 };
+				window.Controls.Add(dashboard);
+				window.Shown += delegate { dashboard.ShowDashboard(); };
+				Application.Run(window);
+				return 0;
+			}
+			Console.Error.WriteLine("usage: Example.exe tree <trace.xml> [server] | dashboard \"<connection string>\"");
 			return 2;
 		}
 
