@@ -94,15 +94,14 @@ static class Program {
 	}
 
 	static void Send(Stream stream, byte[] data, int session) {
-		for (int offset = 0, packet = 1; offset < data.Length || offset == 0; packet++) {
+		int offset = 0, packet = 1;
+		do {
 			int size = Math.Min(4096 - 8, data.Length - offset);
-			bool last = offset + size == data.Length;
-			stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((size + 8) >> 8), (byte)(size + 8), (byte)(session >> 8), (byte)session, (byte)packet, 0 }, 0, 8);
+			byte status = (byte)(offset + size == data.Length ? 1 : 0);
+			stream.Write(new byte[] { 0x04, status, (byte)((size + 8) >> 8), (byte)(size + 8), (byte)(session >> 8), (byte)session, (byte)packet++, 0 }, 0, 8);
 			stream.Write(data, offset, size);
 			offset += size;
-			if (last)
-				break;
-		}
+		} while (offset < data.Length);
 	}
 
 	static string LoginString(byte[] login, int at) {
