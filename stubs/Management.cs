@@ -110,7 +110,9 @@ namespace System.Management {
 			process._properties["PageFaults"] = field(10) + field(12);
 			process._properties["ThreadCount"] = field(20);
 			process._properties["VirtualSize"] = field(23);
-			process._properties["PageFileUsage"] = status.ContainsKey("VmData") ? long.Parse(status["VmData"].Split(' ')[0]) : 0;
+			string data;
+			if (status.TryGetValue("VmData", out data)) // kB, as WMI gives it
+				process._properties["PageFileUsage"] = long.Parse(data.Split(' ')[0]);
 			long count;
 			if (io.TryGetValue("rchar", out count))
 				process._properties["ReadTransferCount"] = count;

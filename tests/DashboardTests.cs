@@ -76,7 +76,7 @@ namespace BelsaRia.SqlExpressProfiler.Tests {
 				Assert.Equal("DashboardTests", details["program_name"]);
 			}
 		}
-	
+
 		[Fact]
 		public void ATextQueryGetsEveryValuedParameterConvertedAndNoneWithoutAValue() {
 			string path = Path.Combine(Path.GetTempPath(), "binding.rdlc");
