@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BelsaRia.SqlExpressProfiler.Logic;
 using Xunit;
 
@@ -19,6 +20,9 @@ namespace BelsaRia.SqlExpressProfiler.Tests {
 			Assert.True(process.ThreadCount > 1 && process.HandleCount > 0 && process.PageFaults > 0);
 			Assert.True(process.UserModeTime > TimeSpan.Zero);
 			Assert.EndsWith("B", process.VirtualMemory);
+			// WMI and the stand-in give PageFileUsage in KB, so the size shown is a unit above the bare number.
+			long pageFileKB = long.Parse(Regex.Match(File.ReadAllText("/proc/" + id + "/status"), @"VmData:\s+(\d+)").Groups[1].Value);
+			Assert.EndsWith(" " + (pageFileKB * 1024).ToFileSize().Split(' ')[1], process.PageFileUsage);
 		}
 
 		[Fact]

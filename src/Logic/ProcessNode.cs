@@ -101,9 +101,9 @@ namespace BelsaRia.SqlExpressProfiler.Logic
                             // Win32_Process reports times in 100-ns units, the same as TimeSpan
                             // ticks, so 10,000,000 becomes one second.
                             KernelModeTime = new TimeSpan(Convert.ToInt64(proc["KernelModeTime"])); //Kernel Mode Time;
-                            OtherIO = ExtensionMethods.ToFileSize(Convert.ToInt32(proc["OtherTransferCount"])); //Other IO
+                            OtherIO = ExtensionMethods.ToFileSize(Convert.ToInt64(proc["OtherTransferCount"])); //Other IO
                             PageFaults = Convert.ToInt32(proc["PageFaults"]); //PageFaults
-                            PageFileUsage = ExtensionMethods.ToFileSize(Convert.ToInt32(proc["PageFileUsage"])); //Page File Usage
+                            PageFileUsage = ExtensionMethods.ToFileSize(Convert.ToInt64(proc["PageFileUsage"]) * 1024); //Page File Usage, given in KB
                             VirtualMemory = ExtensionMethods.ToFileSize(Convert.ToInt64(proc["VirtualSize"])); //Virtual Memory
                             ReadIO = ExtensionMethods.ToFileSize(Convert.ToInt64(proc["ReadTransferCount"])); //Read IO
                             ThreadCount = Convert.ToInt32(proc["ThreadCount"]); //Threads
